@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace coolgameserver
+{
+    abstract class TCPServer
+    {
+        public int port { get; set; }
+        public string globalIP;
+        /// <summary>
+        /// Listens on every local interface; globalIP is only the address reported to players.
+        /// </summary>
+        public IPAddress ip = IPAddress.Parse("0.0.0.0");
+        private TcpListener server = null;
+        public bool running = false;
+
+        List<NetworkStream> streams = new List<NetworkStream>();
+
+        public TCPServer(int port, string globalIP)
+        {
+            this.port = port;
+            this.globalIP = globalIP;
+        }
+
+        public abstract void AnalyzeMessage(string data, IPEndPoint ep, NetworkStream stream);
+        public abstract void OnConnect(NetworkStream stream, IPEndPoint endPoint);
+        public abstract void OnDisconnect(NetworkStream stream, IPEndPoint endPoint);
+        public abstract void PrintMessage(string message, MessageTypes type);
+
+        public void Start() // Start TCP Listener
+        {
+            try
+            {
+                server = new TcpListener(ip, port);
+                server.Start();
+                PrintMessage(String.Format("Started TCP Server on Port {0}", port), MessageTypes.Notification);
+                running = true;
+                // Polls Pending every 100 ms so the loop can see running go false without blocking
+                // in AcceptTcpClient.
+                while (running) // start listener thread
+                {
+                    if (server.Pending())
+                    {
+                        TcpClient client = server.AcceptTcpClient();
+                        // One thread per client; the streams list is shared by these threads
+                        // without locking.
+                        Thread t = new Thread(() => ClientThread(client));
+                        t.Start();
+                    }
+                    else
+                        Thread.Sleep(100);
+                }
+            }
+            catch (SocketException ex)
+            {
+                PrintMessage(String.Format("Failed to start TCP Server: {0}", ex), MessageTypes.Error);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+        public void Stop()
+        {
+            running = false;
+            // Iterates over a copy because client threads remove their streams while closing.
+            foreach (NetworkStream stream in streams.ToArray())
+            {
+                stream.Close();
+            }
+            server.Stop();
+            PrintMessage(String.Format("Stopped server: {0}", port.ToString()), MessageTypes.Notification);
+        }
+        private void ClientThread(TcpClient client) // start thread which listens for packages
+        {
+            IPEndPoint endPoint = client.Client.RemoteEndPoint as IPEndPoint;
+            try
+            {
+                NetworkStream stream = client.GetStream();
+                streams.Add(stream);
+
+                Byte[] bytes = new Byte[8192];
+                int i;
+
+                OnConnect(stream, endPoint);
+
+                // A read of 0 bytes means the client closed its side; each read is handled as one
+                // whole message, so messages split or joined by TCP are not separated.
+                while (running && (i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                {
+                    string data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
+                    AnalyzeMessage(data, endPoint, stream);
+                }
+                // normal disconnect
+
+                OnDisconnect(stream, endPoint);
+                // Runs only on a normal close; after a SocketException the stream stays in the
+                // list and relays keep trying it.
+                streams.Remove(stream);
+                stream.Close();
+            }
+            catch (SocketException ex)
+            {
+                PrintMessage(String.Format("Failure while listening to client: {0}", ex), MessageTypes.Error);
+            }
+            finally
+            {
+                client.Close();
+            }
+        }
+
+        protected void SendToClient(NetworkStream stream, int controlCode, string[] argv = null)
+        {
+            string toSend = "";
+            if (argv != null)
+            {
+                for(int i = 0; i < argv.Length; i++)
+                {
+                    // Empty items are dropped, so the receiver cannot rely on argument positions
+                    // when a value is empty.
+                    if (argv[i] != "")
+                        toSend += "_" + argv[i];
+                }
+            }
+            byte[] msg = System.Text.Encoding.ASCII.GetBytes(((int)controlCode) + toSend);
+            stream.Write(msg, 0, msg.Length);
+        }
+
+        protected void RelayToClients(int controlCode, string[] argv = null) // Send Game data to all clients in a game
+        {
+            // Includes the sender's own stream, so the sender also gets its data back.
+            foreach (NetworkStream stream in streams)
+            {
+                SendToClient(stream, controlCode, argv);
+            }
+
+        }
+    }
+}
