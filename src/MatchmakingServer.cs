@@ -70,7 +70,7 @@ namespace coolgameserver
                             Thread t = new Thread(advertisement.gameServer.Start);
                             t.Start();
                             SendToClient(stream, 100, new string[] { advertisement.id });
-                            PrintMessage(string.Format("Advertised new game from {0} on {1} with id: {2}", advertisement.host, advertisement.map, advertisement.id), MessageTypes.Notification);
+                            PrintMessage(string.Format("Advertised new game from {0} on {1} with id: {2}", advertisement.host.name, advertisement.map, advertisement.id), MessageTypes.Notification);
                         }
                         else
                         {

@@ -78,9 +78,10 @@ namespace coolgameserver
         private void ClientThread(TcpClient client) // start thread which listens for packages
         {
             IPEndPoint endPoint = client.Client.RemoteEndPoint as IPEndPoint;
+            NetworkStream stream = null;
             try
             {
-                NetworkStream stream = client.GetStream();
+                stream = client.GetStream();
                 streams.Add(stream);
 
                 Byte[] bytes = new Byte[8192];
@@ -95,20 +96,20 @@ namespace coolgameserver
                     string data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
                     AnalyzeMessage(data, endPoint, stream);
                 }
-                // normal disconnect
-
-                OnDisconnect(stream, endPoint);
-                // Runs only on a normal close; after a SocketException the stream stays in the
-                // list and relays keep trying it.
-                streams.Remove(stream);
-                stream.Close();
             }
-            catch (SocketException ex)
+            catch (Exception ex) when (ex is SocketException || ex is System.IO.IOException || ex is ObjectDisposedException)
             {
                 PrintMessage(String.Format("Failure while listening to client: {0}", ex), MessageTypes.Error);
             }
             finally
             {
+                // A failed connection ends like a closed one, so its stream leaves the relay list.
+                if (stream != null)
+                {
+                    OnDisconnect(stream, endPoint);
+                    streams.Remove(stream);
+                    stream.Close();
+                }
                 client.Close();
             }
         }
