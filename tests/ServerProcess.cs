@@ -15,13 +15,15 @@ namespace coolgameserver.Tests
     /// </summary>
     public sealed class ServerProcess : IDisposable
     {
-        public readonly int matchmakingPort = FreePorts(1);
+        public readonly int matchmakingPort;
         public readonly int firstGamePort;
         readonly Process process;
 
         public ServerProcess(int maxGames)
         {
-            firstGamePort = FreePorts(maxGames);
+            // One run of free ports, so the game ports can't take the matchmaking port.
+            matchmakingPort = FreePorts(maxGames + 1);
+            firstGamePort = matchmakingPort + 1;
             process = Run("127.0.0.1", matchmakingPort.ToString(), firstGamePort.ToString(), maxGames.ToString());
             process.BeginOutputReadLine();
         }
