@@ -37,7 +37,7 @@ namespace coolgameserver
                 controlCode = Int32.Parse(splitData[0]);
                 if (splitData.Length > 1)
                 {
-                    argv = data.Substring(4).Split('_');
+                    argv = data.Substring(splitData[0].Length + 1).Split('_');
                 }
                 else
                 {

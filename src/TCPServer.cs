@@ -17,8 +17,13 @@ namespace coolgameserver
         public IPAddress ip = IPAddress.Parse("0.0.0.0");
         private TcpListener server = null;
         public bool running = false;
+        bool stopped = false;
 
         List<NetworkStream> streams = new List<NetworkStream>();
+        // AnalyzeMessage and OnDisconnect run one at a time, as they share the server's lists. The
+        // streams lock, held only briefly, also orders the listener's start and Stop, so Stop never
+        // waits for a relay.
+        readonly object handlers = new object();
 
         public TCPServer(int port, string globalIP)
         {
@@ -35,10 +40,16 @@ namespace coolgameserver
         {
             try
             {
-                server = new TcpListener(ip, port);
-                server.Start();
-                PrintMessage(String.Format("Started TCP Server on Port {0}", port), MessageTypes.Notification);
-                running = true;
+                lock (streams)
+                {
+                    // A game removed before this thread runs never listens.
+                    if (stopped)
+                        return;
+                    server = new TcpListener(ip, port);
+                    server.Start();
+                    PrintMessage(String.Format("Started TCP Server on Port {0}", port), MessageTypes.Notification);
+                    running = true;
+                }
                 // Polls Pending every 100 ms so the loop can see running go false without blocking
                 // in AcceptTcpClient.
                 while (running) // start listener thread
@@ -46,8 +57,7 @@ namespace coolgameserver
                     if (server.Pending())
                     {
                         TcpClient client = server.AcceptTcpClient();
-                        // One thread per client; the streams list is shared by these threads
-                        // without locking.
+                        // One thread per client; these threads share the streams list under its lock.
                         Thread t = new Thread(() => ClientThread(client));
                         t.Start();
                     }
@@ -59,20 +69,28 @@ namespace coolgameserver
             {
                 PrintMessage(String.Format("Failed to start TCP Server: {0}", ex), MessageTypes.Error);
             }
+            catch (InvalidOperationException) when (stopped)
+            {
+                // Stop closed the listener between the loop's check of running and its call.
+            }
             finally
             {
-                server.Stop();
+                server?.Stop();
             }
         }
         public void Stop()
         {
-            running = false;
-            // Iterates over a copy because client threads remove their streams while closing.
-            foreach (NetworkStream stream in streams.ToArray())
+            // Client threads remove their closed streams once Stop lets go of the lock.
+            lock (streams)
             {
-                stream.Close();
+                running = false;
+                stopped = true;
+                foreach (NetworkStream stream in streams.ToArray())
+                {
+                    stream.Close();
+                }
+                server?.Stop();
             }
-            server.Stop();
             PrintMessage(String.Format("Stopped server: {0}", port.ToString()), MessageTypes.Notification);
         }
         private void ClientThread(TcpClient client) // start thread which listens for packages
@@ -82,7 +100,8 @@ namespace coolgameserver
             try
             {
                 stream = client.GetStream();
-                streams.Add(stream);
+                lock (streams)
+                    streams.Add(stream);
 
                 Byte[] bytes = new Byte[8192];
                 int i;
@@ -94,7 +113,8 @@ namespace coolgameserver
                 while (running && (i = stream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     string data = System.Text.Encoding.ASCII.GetString(bytes, 0, i);
-                    AnalyzeMessage(data, endPoint, stream);
+                    lock (handlers)
+                        AnalyzeMessage(data, endPoint, stream);
                 }
             }
             catch (Exception ex) when (ex is SocketException || ex is System.IO.IOException || ex is ObjectDisposedException)
@@ -106,8 +126,13 @@ namespace coolgameserver
                 // A failed connection ends like a closed one, so its stream leaves the relay list.
                 if (stream != null)
                 {
-                    OnDisconnect(stream, endPoint);
-                    streams.Remove(stream);
+                    // Leaves the list before it closes, so no relay writes to it once closed.
+                    lock (handlers)
+                    {
+                        OnDisconnect(stream, endPoint);
+                        lock (streams)
+                            streams.Remove(stream);
+                    }
                     stream.Close();
                 }
                 client.Close();
@@ -133,8 +158,12 @@ namespace coolgameserver
 
         protected void RelayToClients(int controlCode, string[] argv = null) // Send Game data to all clients in a game
         {
-            // Includes the sender's own stream, so the sender also gets its data back.
-            foreach (NetworkStream stream in streams)
+            // Includes the sender's own stream, so the sender also gets its data back. Runs within
+            // AnalyzeMessage, under the handlers lock, so only Stop can close a stream meanwhile.
+            NetworkStream[] open;
+            lock (streams)
+                open = streams.ToArray();
+            foreach (NetworkStream stream in open)
             {
                 SendToClient(stream, controlCode, argv);
             }

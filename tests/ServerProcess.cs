@@ -87,22 +87,32 @@ namespace coolgameserver.Tests
         readonly TcpClient tcp;
         readonly NetworkStream stream;
 
-        public Client(int port)
+        public Client(int port) : this(Open(port))
         {
-            for (int tries = 0; tcp == null; tries++)
+        }
+
+        // Takes a connection that is already open, so many can be opened before the greetings are read.
+        public Client(TcpClient tcp)
+        {
+            this.tcp = tcp;
+            stream = tcp.GetStream();
+            stream.ReadTimeout = 5000;
+            Assert.Equal("100", Read());
+        }
+
+        static TcpClient Open(int port)
+        {
+            for (int tries = 0; ; tries++)
             {
                 try
                 {
-                    tcp = new TcpClient("127.0.0.1", port);
+                    return new TcpClient("127.0.0.1", port);
                 }
                 catch (SocketException) when (tries < 100)
                 {
                     Thread.Sleep(100);
                 }
             }
-            stream = tcp.GetStream();
-            stream.ReadTimeout = 5000;
-            Assert.Equal("100", Read());
         }
 
         public void Write(string message)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -109,6 +110,18 @@ namespace coolgameserver.Tests
             using (Client player = server.Connect())
             {
                 player.Send("996_carol_" + id);
+            }
+            Assert.Equal("899_0", watcher.Poll("998", "899_0"));
+            // Hosts that advertise and close at once, one after another: the server stays up.
+            TcpClient[] quick = new TcpClient[100];
+            for (int i = 0; i < quick.Length; i++)
+            {
+                quick[i] = new TcpClient("127.0.0.1", server.matchmakingPort);
+            }
+            foreach (TcpClient tcp in quick)
+            {
+                using Client quickHost = new Client(tcp);
+                quickHost.Send("999_dust_alice");
             }
             Assert.Equal("899_0", watcher.Poll("998", "899_0"));
         }
