@@ -24,7 +24,7 @@ namespace coolgameserver
         public override void OnConnect(NetworkStream stream, IPEndPoint ep)
         {
             PrintMessage(string.Format("New connection from: {0}:{1}", ep.Address, ep.Port), MessageTypes.Notification);
-            SendToClient(stream, 100, null);
+            SendToClient(stream, (int)CCStatus.Success, null);
         }
 
         public override void AnalyzeMessage(string data, IPEndPoint ep, NetworkStream stream)
@@ -49,12 +49,12 @@ namespace coolgameserver
             }
             
             
-            switch (controlCode)
+            switch ((CC)controlCode)
             {
-                case 999://adv
+                case CC.AdvertiseNewGame:
                     if (argv == null || argv.Length != 2)
                     {
-                        SendToClient(stream, 600, null);
+                        SendToClient(stream, (int)CCStatus.Error, null);
                         PrintMessage(string.Format("Recieved none or unclear arguments from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     }
                     else
@@ -69,27 +69,27 @@ namespace coolgameserver
                             advertisement.gameServer = new GameServer(advertisement.id, port, globalIP, advertisement.map, advertisement.GetPlayer().OfType<Player>().ToList());
                             Thread t = new Thread(advertisement.gameServer.Start);
                             t.Start();
-                            SendToClient(stream, 100, new string[] { advertisement.id });
+                            SendToClient(stream, (int)CCStatus.Success, new string[] { advertisement.id });
                             PrintMessage(string.Format("Advertised new game from {0} on {1} with id: {2}", advertisement.host.name, advertisement.map, advertisement.id), MessageTypes.Notification);
                         }
                         else
                         {
-                            SendToClient(stream, 600, null);
+                            SendToClient(stream, (int)CCStatus.Error, null);
                             PrintMessage(string.Format("Client tried to advertise a new game but no slots are left {0}:{1}", ep.Address, ep.Port), MessageTypes.Warning);
                         }
                     }
                     break;
-                case 997://cancel adv
+                case CC.RemoveAdvertisement:
                     if (argv == null)
                     {
                         bool success = RemoveAdvertisement(ep);
                         if (success)
                         {
-                            SendToClient(stream, 100, null);
+                            SendToClient(stream, (int)CCStatus.Success, null);
                             PrintMessage(string.Format("Removed all games from {0}:{1}", ep.Address, ep.Port), MessageTypes.Notification);
                         } else
                         {
-                            SendToClient(stream, 600, null);
+                            SendToClient(stream, (int)CCStatus.Error, null);
                         }
                     } else if (argv.Length == 1)
                     {
@@ -99,21 +99,21 @@ namespace coolgameserver
                             && RemoveAdvertisement(argv[0]);
                         if (success)
                         {
-                            SendToClient(stream, 100, null);
+                            SendToClient(stream, (int)CCStatus.Success, null);
                             PrintMessage(string.Format("Removed game {0}", argv[0]), MessageTypes.Notification);
                         }
                         else
                         {
-                            SendToClient(stream, 600, null);
+                            SendToClient(stream, (int)CCStatus.Error, null);
                         }
                     } else
                     {
-                        SendToClient(stream, 600, null);
+                        SendToClient(stream, (int)CCStatus.Error, null);
                         PrintMessage(string.Format("Recieved unclear arguments from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     }
                     
                     break;
-                case 998://get advertisements
+                case CC.GetAdvertisements:
                     if (argv == null)
                     {
                         
@@ -134,18 +134,18 @@ namespace coolgameserver
                                 }
                             }
 
-                            SendToClient(stream, 899, new string[] { count.ToString(), advData });
+                            SendToClient(stream, (int)CCType.GameList, new string[] { count.ToString(), advData });
  
                     } else
                     {
-                        SendToClient(stream, 600, null);
+                        SendToClient(stream, (int)CCStatus.Error, null);
                         PrintMessage(string.Format("Received wrong arguments from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     }
                     break;
-                case 996://join game
+                case CC.JoinGame:
                     if (argv == null || argv.Length != 2)
                     {
-                        SendToClient(stream, 600, null);
+                        SendToClient(stream, (int)CCStatus.Error, null);
                         PrintMessage(string.Format("Recieved none or unclear arguments from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     }
                     else
@@ -157,19 +157,19 @@ namespace coolgameserver
                             a.AddPlayer(newPlayer);
                             a.gameServer.player.Add(newPlayer);
 
-                            SendToClient(stream, 100, new string[] { a.gameServer.globalIP, a.gameServer.port.ToString() });
+                            SendToClient(stream, (int)CCStatus.Success, new string[] { a.gameServer.globalIP, a.gameServer.port.ToString() });
                             PrintMessage(string.Format("{0} joined a game on {1}", newPlayer.name, a.map), MessageTypes.Notification);
                         } else
                         {
-                            SendToClient(stream, 600, null);
+                            SendToClient(stream, (int)CCStatus.Error, null);
                             PrintMessage(string.Format("{0}:{1} tried to join a game that doesn't exist: {2}", ep.Address, ep.Port, argv[1]), MessageTypes.ClientError);
                         }
                     }
                     break;
-                case 995: //get player list
+                case CC.GetGameInfo:
                     if (argv == null || argv.Length != 1)
                     {
-                        SendToClient(stream, 600, null);
+                        SendToClient(stream, (int)CCStatus.Error, null);
                         PrintMessage(string.Format("Recieved none or unclear arguments from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     } else
                     {
@@ -192,16 +192,16 @@ namespace coolgameserver
 
                             }
 
-                            SendToClient(stream, 100, new string[] { a.GetPlayer().Length.ToString(), a.host.name, a.map, players });
+                            SendToClient(stream, (int)CCStatus.Success, new string[] { a.GetPlayer().Length.ToString(), a.host.name, a.map, players });
                         } else
                         {
-                            SendToClient(stream, 600, null);
+                            SendToClient(stream, (int)CCStatus.Error, null);
                             PrintMessage(string.Format("{0}:{1} tried to retreive game info of a game that doesn't exist: {2}", ep.Address, ep.Port, argv[0]), MessageTypes.ClientError);
                         }
                     }
                     break;
                 default:
-                    SendToClient(stream, 600, null);
+                    SendToClient(stream, (int)CCStatus.Error, null);
                     PrintMessage(string.Format("Received unknown control code from {0}:{1}: {2}", ep.Address, ep.Port, controlCode), MessageTypes.ClientError);
                     break;
             }
