@@ -66,7 +66,7 @@ namespace coolgameserver
                             Advertisement.advertisements.Add(advertisement);
                             Player newPlayer = new Player(ep.Address.ToString(), ep.Port, argv[1]);
                             advertisement.host = newPlayer;
-                            advertisement.gameServer = new GameServer(advertisement.id, port, globalIP, advertisement.map, advertisement.GetPlayer().OfType<Player>().ToList());
+                            advertisement.gameServer = new GameServer(advertisement.id, port, globalIP, advertisement.map, advertisement.GetPlayer().ToList());
                             Thread t = new Thread(advertisement.gameServer.Start);
                             t.Start();
                             SendToClient(stream, (int)CCStatus.Success, new string[] { advertisement.id });
@@ -118,23 +118,21 @@ namespace coolgameserver
                     {
                         
                             List<Advertisement> advList = Advertisement.advertisements;
-                            int count = advList.Count;
                             string advData = "";
                             if (advList != null)
                             {
                                 // entries look like "id;host;map_id;host;map"
                                 for (int i = 0; i < advList.Count; i++)
                                 {
-                                    string hostName = advList[i].host.name;
                                     if (i != 0)
                                     {
                                         advData += "_";
                                     }
-                                    advData += advList[i].id + ";" + hostName + ";" + advList[i].map;
+                                    advData += advList[i].id + ";" + advList[i].host.name + ";" + advList[i].map;
                                 }
                             }
 
-                            SendToClient(stream, (int)CCType.GameList, new string[] { count.ToString(), advData });
+                            SendToClient(stream, (int)CCType.GameList, new string[] { advList.Count.ToString(), advData });
  
                     } else
                     {

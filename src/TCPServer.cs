@@ -14,7 +14,7 @@ namespace coolgameserver
         /// <summary>
         /// Listens on every local interface; globalIP is only the address reported to players.
         /// </summary>
-        public IPAddress ip = IPAddress.Parse("0.0.0.0");
+        public IPAddress ip = IPAddress.Any;
         private TcpListener server = null;
         public bool running = false;
         bool stopped = false;
@@ -91,7 +91,7 @@ namespace coolgameserver
                 }
                 server?.Stop();
             }
-            PrintMessage(String.Format("Stopped server: {0}", port.ToString()), MessageTypes.Notification);
+            PrintMessage(String.Format("Stopped server: {0}", port), MessageTypes.Notification);
         }
         private void ClientThread(TcpClient client) // start thread which listens for packages
         {
@@ -152,7 +152,7 @@ namespace coolgameserver
                         toSend += "_" + argv[i];
                 }
             }
-            byte[] msg = System.Text.Encoding.ASCII.GetBytes(((int)controlCode) + toSend);
+            byte[] msg = System.Text.Encoding.ASCII.GetBytes(controlCode + toSend);
             stream.Write(msg, 0, msg.Length);
         }
 
