@@ -17,7 +17,6 @@ namespace coolgameserver
         /// </summary>
         public static List<int> ports = new List<int>();
 
-        // Constructor
         public GameServer(string id, int port, string globalIP, string map, List<Player> player)
             : base(port, globalIP)
         {
@@ -26,12 +25,10 @@ namespace coolgameserver
             this.player = player;
         }
 
-        // Variables
         public string id { get; internal set; }
         public string map { get; set; }
         public List<Player> player = new List<Player>();
 
-        // Port management
         public static int GetFreePort()
         {
             // Hands out ports in pool order; returns 0 when every game port is taken, so callers
@@ -53,7 +50,6 @@ namespace coolgameserver
             ports.Add(port);
         }
 
-        // Override TCP server methods
         public override void AnalyzeMessage(string data, IPEndPoint ep, NetworkStream stream)
         {
             int controlCode = 0;
