@@ -22,7 +22,7 @@ namespace coolgameserver
             players.Add(p);
         }
 
-        public Player[] GetPlayer()
+        public Player[] GetPlayers()
         {
             return players.ToArray();
         }

@@ -17,17 +17,17 @@ namespace coolgameserver
         /// </summary>
         public static List<int> ports = new List<int>();
 
-        public GameServer(string id, int port, string globalIP, string map, List<Player> player)
+        public GameServer(string id, int port, string globalIP, string map, List<Player> players)
             : base(port, globalIP)
         {
             this.id = id;
             this.map = map;
-            this.player = player;
+            this.players = players;
         }
 
         public string id { get; internal set; }
         public string map { get; set; }
-        public List<Player> player = new List<Player>();
+        public List<Player> players = new List<Player>();
 
         public static int GetFreePort()
         {

@@ -66,7 +66,7 @@ namespace coolgameserver
                             Advertisement.advertisements.Add(advertisement);
                             Player newPlayer = new Player(ep.Address.ToString(), ep.Port, argv[1]);
                             advertisement.host = newPlayer;
-                            advertisement.gameServer = new GameServer(advertisement.id, port, globalIP, advertisement.map, advertisement.GetPlayer().ToList());
+                            advertisement.gameServer = new GameServer(advertisement.id, port, globalIP, advertisement.map, advertisement.GetPlayers().ToList());
                             Thread t = new Thread(advertisement.gameServer.Start);
                             t.Start();
                             SendToClient(stream, (int)CCStatus.Success, new string[] { advertisement.id });
@@ -153,7 +153,7 @@ namespace coolgameserver
                             Player newPlayer = new Player(ep.Address.ToString(), ep.Port, argv[0]);
                             Advertisement a = Advertisement.advertisements.Find(x => x.id == argv[1]);
                             a.AddPlayer(newPlayer);
-                            a.gameServer.player.Add(newPlayer);
+                            a.gameServer.players.Add(newPlayer);
 
                             SendToClient(stream, (int)CCStatus.Success, new string[] { a.gameServer.globalIP, a.gameServer.port.ToString() });
                             PrintMessage(string.Format("{0} joined a game on {1}", newPlayer.name, a.map), MessageTypes.Notification);
@@ -175,7 +175,7 @@ namespace coolgameserver
                         {
                             Advertisement a = Advertisement.advertisements.Find(x => x.id == argv[0]);
                             string players = "";
-                            Player[] pList = a.GetPlayer();
+                            Player[] pList = a.GetPlayers();
 
                             for (int i = 0; i < pList.Length; i++)
                             {
@@ -190,7 +190,7 @@ namespace coolgameserver
 
                             }
 
-                            SendToClient(stream, (int)CCStatus.Success, new string[] { a.GetPlayer().Length.ToString(), a.host.name, a.map, players });
+                            SendToClient(stream, (int)CCStatus.Success, new string[] { a.GetPlayers().Length.ToString(), a.host.name, a.map, players });
                         } else
                         {
                             SendToClient(stream, (int)CCStatus.Error, null);
@@ -242,18 +242,18 @@ namespace coolgameserver
             List<Advertisement> toRemove = new List<Advertisement>();
             foreach (Advertisement a in advertisements)
             {
-                if (a.host.ip == ep.Address.ToString() && a.host.port == ep.Port && a.GetPlayer().Length == 0)
+                if (a.host.ip == ep.Address.ToString() && a.host.port == ep.Port && a.GetPlayers().Length == 0)
                 {
                     toRemove.Add(a);
                     removed = true;
                 }
 
-                foreach (Player p in a.GetPlayer())
+                foreach (Player p in a.GetPlayers())
                 {
                     if (p.ip == ep.Address.ToString() && p.port == ep.Port)
                     {
                         a.RemovePlayer(p);
-                        if (a.GetPlayer().Length == 0)
+                        if (a.GetPlayers().Length == 0)
                         {
                             toRemove.Add(a);
                             removed = true;
